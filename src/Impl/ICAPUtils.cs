@@ -40,7 +40,7 @@ namespace TELSALIA.ICAP.Client.Impl
             string hdr;
             // Headers end at the first empty line, which is consumed here and not kept.
             while ((hdr = stream.ReadLine()).Length != 0) {
-                headers.AppendLine(hdr);
+                headers.Append(hdr).Append("\r\n");
             }
             string headersAsString = headers.ToString();
             Logger.DebugFormat("Original ICAP response Headers:\n{0}", headersAsString);
