@@ -141,9 +141,8 @@ namespace TELSALIA.ICAP.Client.Impl {
 			string reqHeaderTemplate = "GET /{0} HTTP/1.1\r\n" +
 				"Host: {1}\r\n" +
 				"\r\n";
-			// The file name is put into the path without URL encoding, unlike the REQMOD request
-			// line.
-			ent.reqHeader = Encoding.ASCII.GetBytes(string.Format(reqHeaderTemplate, fileName, originHost));
+			// The file name is URL-encoded into the path, as in the REQMOD request line.
+			ent.reqHeader = Encoding.ASCII.GetBytes(string.Format(reqHeaderTemplate, HttpUtility.UrlEncode(fileName), originHost));
 			ent.resHeader = MakeFakeHTTPResponseHeader(fileSize).resHeader;
 			return ent;
 		}
@@ -314,7 +313,12 @@ namespace TELSALIA.ICAP.Client.Impl {
 			// Read and write timeouts are set after Connect, so the connect step itself is not
 			// bounded by ConnectionTimeoutInMs.
 			TcpClient socket = new TcpClient();
-			socket.Connect(settings.Server, settings.Port);
+			try {
+				socket.Connect(settings.Server, settings.Port);
+			} catch {
+				socket.Dispose();
+				throw;
+			}
 			NetworkStream networkStream = socket.GetStream();
 			networkStream.ReadTimeout = settings.ConnectionTimeoutInMs;
 			networkStream.WriteTimeout = settings.ConnectionTimeoutInMs;

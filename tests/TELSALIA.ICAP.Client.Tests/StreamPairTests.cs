@@ -109,6 +109,8 @@ namespace TELSALIA.ICAP.Client.Tests {
             Assert.Contains("Encapsulated: req-hdr=0, res-hdr=" + (response - http) + ", res-body=" + (body - http) + "\r\n", request);
             Assert.StartsWith("GET /file.txt HTTP/1.1\r\n", request.Substring(http));
             Assert.StartsWith("HTTP/1.1 200 OK\r\n", request.Substring(response));
+            Check(NoContent, s => { s.Method = "RESPMOD"; s.FileName = "my résumé.txt"; }, out request);
+            Assert.Contains("\r\n\r\nGET /my+r%c3%a9sum%c3%a9.txt HTTP/1.1\r\n", request);
 
             Assert.Throws<InvalidOperationException>(() => Check(NoContent, s => s.Method = "reqmod", out request));
         }
