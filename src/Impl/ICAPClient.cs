@@ -100,7 +100,7 @@ namespace TELSALIA.ICAP.Client.Impl {
 				contentType = "multipart/form-data; boundary=" + boundary;
 			} else {
 				method = "PUT";
-				contentType = MimeType.GetMimeType(settings.FileName);
+				contentType = MimeTypes.GetMimeType(settings.FileName);
 			}
 
 			// Basic credentials are sent only when HTTPUser is non-empty. A null HTTPUser throws

@@ -15,7 +15,7 @@ namespace TELSALIA.ICAP.Client.Impl {
         public MultiPartStream(Stream fileStream, string boundary, string fileName) {
             string head = "--" + boundary + "\r\n" +
                           "Content-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\n" +
-                          "Content-Type: " + MimeType.GetMimeType(fileName) + "\r\n" +
+                          "Content-Type: " + MimeTypes.GetMimeType(fileName) + "\r\n" +
                           "\r\n";
             string tail = "\r\n--" + boundary + "--\r\n";
             parts = new Stream[] {
