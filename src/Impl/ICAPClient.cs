@@ -275,8 +275,8 @@ namespace TELSALIA.ICAP.Client.Impl {
 			
 		}
 
-		private static bool FindViolationInHTTPBody(IICAPSettings settings, String headers) {
-			return FindViolationsInText(settings.ICAPResponseBodyViolations, headers, "HTTP body");
+		private static bool FindViolationInHTTPBody(IICAPSettings settings, String body) {
+			return FindViolationsInText(settings.ICAPResponseBodyViolations, body, "HTTP body");
 			
 		}
 		/// <summary>

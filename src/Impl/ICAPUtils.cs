@@ -27,11 +27,11 @@ namespace TELSALIA.ICAP.Client.Impl
             Logger.DebugFormat("Invoking ParseICAPResponseCode('{0}')", responseLine);
             // At most three parts, so a reason phrase with spaces stays in the third part;
             // "ICAP/1.0 204 No Content" yields "204".
-            string[] response = responseLine.Split(new char[] { ' ' }, 3/*HTTP/x.y nnn Error*/);
-            if (response.Length != 3) {
+            string[] parts = responseLine.Split(new char[] { ' ' }, 3/*HTTP/x.y nnn Error*/);
+            if (parts.Length != 3) {
                 throw new InvalidOperationException("Unexpected response line: " + responseLine);
             }
-            return response[1];
+            return parts[1];
         }
 
         internal static string ReadRawICAPResponseHeaders(ReadStream stream) {
@@ -59,11 +59,11 @@ namespace TELSALIA.ICAP.Client.Impl
             Logger.DebugFormat("Invoking ParseICAPResponseHeaders('{0}')", headers);
             IDictionary<string, string> hdr = new Dictionary<string, string>();
             // A later header with the same name overwrites the earlier one; a line without a colon
-            // makes y[1] throw IndexOutOfRangeException.
-            foreach (string x in headers.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)) {
-                string[] y = x.Split(new char[] { ':' }, 2);
-                hdr[y[0]] = y[1].Trim();
-                Logger.DebugFormat("{0}:{1}", y[0], hdr[y[0]]);
+            // makes nameValue[1] throw IndexOutOfRangeException.
+            foreach (string line in headers.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)) {
+                string[] nameValue = line.Split(new char[] { ':' }, 2);
+                hdr[nameValue[0]] = nameValue[1].Trim();
+                Logger.DebugFormat("{0}:{1}", nameValue[0], hdr[nameValue[0]]);
             }
             return hdr;
         }
@@ -162,11 +162,11 @@ namespace TELSALIA.ICAP.Client.Impl
         }
 
         internal static void ReadChunkedBody(ReadStream stream, WriteStream streamDest, long? limitDest) {
-            bool unusedIeof;
-            ReadChunkedBodyExpectIeof(stream, streamDest, limitDest, out unusedIeof);
+            bool ieof;
+            ReadChunkedBodyExpectIeof(stream, streamDest, limitDest, out ieof);
             // A caller using this overload did not send a preview, so an ieof terminator is a
             // protocol error.
-            if (unusedIeof) {
+            if (ieof) {
                 throw new InvalidOperationException("Unexpected ieof chunk");
             }
         }
