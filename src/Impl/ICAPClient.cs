@@ -107,7 +107,6 @@ namespace TELSALIA.ICAP.Client.Impl {
 			// here.
 			string authorizationHeader = settings.HTTPUser.Length == 0 ? "" : "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(settings.HTTPUser + ":" + settings.HTTPPassword)) + "\r\n";
 
-			Encoding encoding = Encoding.ASCII;
 			// Placeholders: {0} host, {1} URL-encoded file name, {2} body length, {3} content
 			// type, {4} method, {5} optional Authorization line.
 			const string httpTemplate = "{4} /{1} HTTP/1.1\r\n" +
@@ -123,7 +122,7 @@ namespace TELSALIA.ICAP.Client.Impl {
 
 			// fileSize is the length after the size limit and multipart wrapping, so
 			// Content-Length matches the bytes that are sent.
-			return encoding.GetBytes(string.Format(httpTemplate, settings.HTTPServer, HttpUtility.UrlEncode(settings.FileName), fileSize, contentType, method, authorizationHeader));
+			return Encoding.ASCII.GetBytes(string.Format(httpTemplate, settings.HTTPServer, HttpUtility.UrlEncode(settings.FileName), fileSize, contentType, method, authorizationHeader));
 		}
 
 		private static EncapsulatedEntity MakeFakeHTTPResponseHeader(long fileSize) {
