@@ -6,7 +6,8 @@ using Xunit;
 
 namespace TELSALIA.ICAP.Client.Tests {
     /// <summary>
-    /// One test a job, against c-icap with ClamAV on localhost:1344 (icap-server/start).
+    /// One test for each use of the client, against c-icap with ClamAV on localhost:1344
+    /// (icap-server/start).
     /// </summary>
     public class ServerTests {
         internal const string Marker = "ICAP-CLIENT-TEST-VIOLATION";

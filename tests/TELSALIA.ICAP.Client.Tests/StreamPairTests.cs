@@ -7,8 +7,8 @@ using Xunit;
 
 namespace TELSALIA.ICAP.Client.Tests {
     /// <summary>
-    /// The rules behind the jobs, through Factory.CreateClient(IStreamPair) with a reply held in
-    /// memory and the request caught in memory.
+    /// The protocol rules the client rests on, through Factory.CreateClient(IStreamPair) with a
+    /// reply held in memory and the request caught in memory.
     /// </summary>
     public class StreamPairTests {
         private class MemoryReadStream : ReadStream {
